@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Remoting;
+
+using Resto.Front.Api.Attributes;
+using Resto.Front.Api.Exceptions;
+using Resto.Front.Api.Data.Cheques;
+using Resto.Front.Api.Data.Payments;
+
+using Resto.Front.Api.DralaVan.PaymentProcessors;
+using Resto.Front.Api.DralaVan.Helpers;
+using Resto.Front.Api.DralaVan.Listeners;
+using Resto.Front.Api.DralaVan.Screens;
+
+namespace Resto.Front.Api.DralaVan
+{
+    [PluginLicenseModuleId(21016318)]
+    public sealed class DralaVan : IFrontPlugin
+    {
+        // 1 способ оплаты, 2 способ скидки
+        public readonly IPaymentType evdarenPay;
+        public readonly IPaymentType evdarenDiscount;
+
+        //Список подписок, плагин должен сам очищать этот список при выключении
+        private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
+
+
+        public DralaVan()
+        {
+            var evdarenPay = new Resto.Front.Api.DralaVan.PaymentProcessors.EvdarenPayPaymentProcessor();
+            var evdarenDiscount = new Resto.Front.Api.DralaVan.PaymentProcessors.EvdarenDiscountPaymentProcessor();
+
+            RegisterPaymentSystem(evdarenPay);
+            RegisterPaymentSystem(evdarenDiscount);
+
+            DiagnosticHelper.diagnosePlugin();
+
+            // Screens
+            subscriptions.Push(new OrderBillScreen());
+
+            // Confirgurer of the parameters
+            ConfigurationHelper.CheckForCredentials();
+        }
+
+        public void Dispose()
+        {
+            while (subscriptions.Any())
+            {
+                var subscription = subscriptions.Pop();
+                try
+                {
+                    subscription.Dispose();
+                }
+                catch (RemotingException)
+                {
+                    // PluginContext operations will fails after PluginContext dispose via RemotingException
+                    // (GetPaymentSystemName, ...)
+                }
+            }
+            PluginContext.Log.InfoFormat("{0} stopped", "DralaVan Plugin");
+        }
+
+
+        // регистрируем каждый способ оплаты, предоставляемый плагином, в системе
+        private void RegisterPaymentSystem(IBasePaymentProcessor paymentProcessor)
+        {
+            subscriptions.Push(paymentProcessor);
+
+            try
+            {
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor, false));
+            }
+            catch (LicenseRestrictionException ex)
+            {
+                PluginContext.Log.Warn(ex.Message);
+                return; // Exit if license doesn't allow to register this payment system
+            }
+            catch (PaymentSystemRegistrationException ex)
+            {
+                var msg = $"Payment system '{paymentProcessor.PaymentSystemKey}': '{paymentProcessor.PaymentSystemName}' wasn't registered. Reason: {ex.Message}";
+
+                PluginContext.Log.Warn(msg);
+                return; // Exit if the payment system couldn't be registered
+            }
+
+            Func<Guid, CashCheque> OnCashChequePrinting = ChequeListener.OnCashChequePrinting;
+            subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(OnCashChequePrinting));
+        }
+    }
+}
