@@ -18,7 +18,7 @@ namespace Resto.Front.Api.DralaVan
                 throw new ArgumentNullException(nameof(operationService));
 
             // Pin of the user we will use for authentication as internal user
-            string pin = "<INTERNAL_USER_PIN>";
+            string pin = Helpers.ConfigurationHelper.getAppSetting("authPin");
 
             try
             {

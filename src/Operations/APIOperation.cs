@@ -9,13 +9,11 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.DralaVan.Constants;
 using Resto.Front.Api.DralaVan.Helpers;
 using Resto.Front.Api.DralaVan.PaymentProcessors;
-using Resto.Front.Api.DralaVan.Helpers.Interfaces;
 using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.DralaVan.Operations
