@@ -532,6 +532,7 @@ namespace Resto.Front.Api.DralaVan.Operations
                     amount = d.d.d.amount,
                     discount = d.d.discount,
                     prepayment = d.prepayment,
+                    applyDiscountCount = d.d.discount > Decimal.Zero ? 1 : 0,
                     itemId = d.d.d.d.d.productItem.Id,
                     quantity = d.d.d.d.quantity
                 }).ToList();
