@@ -25,6 +25,9 @@ namespace Resto.Front.Api.DralaVan
         //Список подписок, плагин должен сам очищать этот список при выключении
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
 
+        // На печать чека подписываемся один раз, сколько бы способов оплаты ни зарегистрировалось
+        private bool chequePrintingSubscribed;
+
 
         public DralaVan()
         {
@@ -83,6 +86,10 @@ namespace Resto.Front.Api.DralaVan
                 PluginContext.Log.Warn(msg);
                 return; // Exit if the payment system couldn't be registered
             }
+
+            if (chequePrintingSubscribed)
+                return;
+            chequePrintingSubscribed = true;
 
             Func<Guid, CashCheque> OnCashChequePrinting = ChequeListener.OnCashChequePrinting;
             subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(OnCashChequePrinting));

@@ -66,7 +66,9 @@ namespace Resto.Front.Api.DralaVan.Helpers
             {
                 // Only configuration errors are caught; encryption failures propagate to the
                 // caller.
-                Console.WriteLine("Error writing app settings");
+                const string failedToSave = "Evdaren: Error writing app settings";
+                PluginContext.Log.Error(failedToSave);
+                PluginContext.Operations.AddErrorMessage(failedToSave, "Evdaren");
             }
         }
 
@@ -96,14 +98,28 @@ namespace Resto.Front.Api.DralaVan.Helpers
 
             // parse response
             var xmlRes = new XmlDocument();
-            xmlRes.LoadXml(authResponse);
+            string messageId = null;
+            try
+            {
+                xmlRes.LoadXml(authResponse);
+                messageId = xmlRes.DocumentElement.SelectSingleNode("/service/result/messageId")?.InnerText;
+            }
+            catch (XmlException)
+            {
+            }
 
-            // Throws if the response lacks /service/result/messageId.
-            var messageId = xmlRes.DocumentElement.SelectSingleNode("/service/result/messageId").InnerText;
+            // A reply that is not XML or lacks /service/result/messageId is not the service's answer.
+            if (messageId == null)
+            {
+                const string unexpectedAnswer = "Evdaren: Unexpected answer from server";
+                PluginContext.Log.Error(unexpectedAnswer);
+                PluginContext.Operations.AddErrorMessage(unexpectedAnswer, "Evdaren");
+                return;
+            }
 
-            // This message id is treated as rejected credentials; any other id counts as
-            // connected.
-            if (messageId == "BPEXC_173")
+            // These message ids (wrong API key, wrong client id) are treated as rejected
+            // credentials; any other id counts as connected.
+            if (messageId == "BPEXC_173" || messageId == "BPEXC_174")
             {
                 const string invalidCreds = "Evdaren: Configured credentials are incorrect";
                 PluginContext.Log.Error(invalidCreds);

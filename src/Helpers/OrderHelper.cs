@@ -150,7 +150,7 @@ namespace Resto.Front.Api.DralaVan.Helpers
                         ItemTax = Decimal.Round(dynamicPriceApplied ? dynamicPriceTax : taxAmount, 2),
                         ProductNumber = modifierItem.Product.Number,
                         Amount = Decimal.Round(modifierItem.Amount, 2),
-                        ProductCategoryName = modifierItem.Product.Category.Name,
+                        ProductCategoryName = modifierItem.Product?.Category?.Name ?? "Mains",
                         ItemGross = Decimal.Round(dynamicPriceApplied ? price : modifierItem.Price, 2),
                         ResultSum = Decimal.Round(modifierItem.ResultSum, 2),
                         TotalTax = Decimal.Round((dynamicPriceApplied ? dynamicPriceTax : taxAmount) * modifierItem.Amount, 2),
@@ -165,7 +165,7 @@ namespace Resto.Front.Api.DralaVan.Helpers
             {
                 return buildOrderItemInfo(null, null, null, compoundItem.PrimaryComponent, Decimal.Round(compoundItem.Amount, 2))
                     .Concat(buildOrderItemInfo(null, null, null, compoundItem.SecondaryComponent, Decimal.Round(compoundItem.Amount, 2)))
-                    .Concat(aggregateNestedOrderItemInfo(compoundItem.CommonModifiers
+                    .Concat(aggregateNestedOrderItemInfo(compoundItem.CommonModifiers.Where(i => !i.Deleted)
                     .Select(modifierXItem => buildOrderItemInfo(null, modifierXItem, null, null, 0.0m))));
             }
 
@@ -182,7 +182,7 @@ namespace Resto.Front.Api.DralaVan.Helpers
                     compoundItemComponent.Product.Name, Decimal.Round(amount, 2), Decimal.Round(compoundItemComponent.Price, 2), Decimal.Round(compoundItemComponent.Cost, 2),
                     compoundItemComponent.TaxPercent == null ? compoundItemComponent.TaxPercent : Decimal.Round(compoundItemComponent.TaxPercent.Value, 2), Decimal.Round(taxAmount, 2));
 
-                var childModifierItems = aggregateNestedOrderItemInfo(compoundItemComponent.Modifiers
+                var childModifierItems = aggregateNestedOrderItemInfo(compoundItemComponent.Modifiers.Where(i => !i.Deleted)
                     .Select(compoundModifierItem => buildOrderItemInfo(null, compoundModifierItem, null, null, 0.0m)));
 
                 // Component modifiers come first and the component line last.
@@ -194,7 +194,7 @@ namespace Resto.Front.Api.DralaVan.Helpers
                     ItemTax = Decimal.Round(dynamicPriceApplied ? dynamicPriceTax : taxAmount, 2),
                     ProductNumber = compoundItemComponent.Product.Number,
                     Amount = Decimal.Round(amount, 2),
-                    ProductCategoryName = compoundItemComponent.Product.Category.Name,
+                    ProductCategoryName = compoundItemComponent.Product?.Category?.Name ?? "Mains",
                     ItemGross = Decimal.Round(dynamicPriceApplied ? price : compoundItemComponent.Price, 2),
                     ResultSum = Decimal.Round(compoundItemComponent.ResultSum, 2),
                     TotalTax = Decimal.Round((dynamicPriceApplied ? dynamicPriceTax : taxAmount) * amount, 2),

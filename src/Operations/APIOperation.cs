@@ -308,7 +308,7 @@ namespace Resto.Front.Api.DralaVan.Operations
                 }
 
                 IPaymentItem yPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order,
-                    EvdarenPayPaymentProcessor.PaymentType);
+                    EvdarenDiscountPaymentProcessor.PaymentType);
                 PaymentItemData yPaymentItemData =
                     PaymentItemDataSerializer.getPaymentItemData(yPaymentItem);
 
@@ -330,7 +330,7 @@ namespace Resto.Front.Api.DralaVan.Operations
                         }
                     };
 
-                    session.ChangePaymentItemSum(yPaymentItemData.getPaymentSum(), null, null, yPaymentItem,
+                    session.ChangePaymentItemSum(yPaymentItemData.getDiscountSum(), null, null, yPaymentItem,
                         order);
                     session.ChangeExternalPaymentItemCustomData(PaymentItemDataSerializer.preparePaymentItemData(yPaymentItemData),yPaymentItem, order);
                 }

@@ -33,7 +33,8 @@ namespace FrontHost
                     return modifier.ResultSum;
                 case IOrderCompoundItem compound:
                     return new[] { compound.PrimaryComponent, compound.SecondaryComponent }.Where(c => c != null)
-                        .Sum(c => c.ResultSum + c.Modifiers.Sum(m => m.ResultSum)) + compound.CommonModifiers.Sum(m => m.ResultSum);
+                        .Sum(c => c.ResultSum + c.Modifiers.Where(m => !m.Deleted).Sum(m => m.ResultSum))
+                        + compound.CommonModifiers.Where(m => !m.Deleted).Sum(m => m.ResultSum);
                 default:
                     return 0m;
             }

@@ -32,9 +32,13 @@ namespace DralaVan.Tests
             var burger = new ProductItem("Burger", "2", 10m, 2m, 10m) { ResultSum = 16m };
             burger.AssignedModifiers.Add(new Line("Cheese", 1m, 2m, 2m));
             var halfA = new Line("HalfA", 5m, 10m);
-            halfA.Modifiers.Add(new Line("Sauce", 0.5m, 1m));
-            var pizza = new Compound { Amount = 2m, PrimaryComponent = halfA, SecondaryComponent = new Line("HalfB", 6m, 12m) };
-            pizza.CommonModifiers.Add(new Line("Crust", 1m, 2m, 2m));
+            var sauce = new Line("Sauce", 0.5m, 1m);
+            var halfB = new Line("HalfB", 6m, 12m);
+            // Products without a category, and modifiers deleted from a compound item.
+            ((Product)sauce.Product).Category = ((Product)halfB.Product).Category = null;
+            halfA.Modifiers.AddRange(new[] { sauce, new Line("Gone", 1m, 1m) { Deleted = true } });
+            var pizza = new Compound { Amount = 2m, PrimaryComponent = halfA, SecondaryComponent = halfB };
+            pizza.CommonModifiers.AddRange(new[] { new Line("Crust", 1m, 2m, 2m), new Line("Gone", 1m, 2m) { Deleted = true } });
             var ice = new Line("Ice", 0m, 0m);
             Order.Items.AddRange(new IOrderItem[] { pizza, soup, ice, burger });
 
@@ -48,6 +52,7 @@ namespace DralaVan.Tests
             // A compound's components take its amount.
             Assert.Equal(2m, items[5].Amount);
             Assert.Equal(5m, items[5].ItemGross);
+            Assert.Equal(new[] { "Mains", "Extras", "Mains" }, items.Skip(4).Take(3).Select(i => i.ProductCategoryName));
             Assert.Equal(8, OrderHelper.getProductItemLineNo(items[7].Id, items));
             Assert.Equal("Ice", OrderHelper.getProductItem(3, Order).ProductName);
             Assert.Null(OrderHelper.getProductItem(0, Order));

@@ -69,6 +69,13 @@ namespace DralaVan.Tests
             Assert.True(transaction.Reversed);
             Assert.Equal(0m, pay.Sum);
             Assert.Equal("40402222", Data(pay).details.Single().cancelDetails.barcode);
+
+            // Reversing the discount's detail takes it off the discount payment too.
+            Start("40411010", "40401111", "40402222", "y");
+            Type("add Burger 10", "press Scan QR", "press Scan QR", "press Scan QR");
+            var discount = Payment("Evdaren Discount");
+            Assert.Equal(0m, discount.Sum);
+            Assert.Equal("40402222", Data(discount).details.Single().cancelDetails.barcode);
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Resto.Front.Api.DralaVan.Helpers;
@@ -25,6 +27,34 @@ namespace DralaVan.Tests
             Assert.Empty(Till.PaymentScreenButtons);
             Assert.Empty(Till.PluginsMenu);
             Assert.Contains("DralaVan Plugin stopped", Log.ToString());
+        }
+
+        [Fact]
+        public void StartReportsAReplyThatIsNotTheServicesAnswerAndGoesOn()
+        {
+            Server.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(ConfigurationManager.AppSettings["apiEndpoint"]);
+            listener.Start();
+            try
+            {
+                listener.BeginGetContext(result =>
+                {
+                    var response = listener.EndGetContext(result).Response;
+                    var page = Encoding.UTF8.GetBytes("<html>maintenance</html>");
+                    response.OutputStream.Write(page, 0, page.Length);
+                    response.Close();
+                }, null);
+                Start();
+            }
+            finally
+            {
+                listener.Close();
+                Server.Start();
+            }
+
+            Assert.Contains("[error] Evdaren: Evdaren: Unexpected answer from server", Output.ToString());
+            Assert.Contains("Scan QR", Till.PaymentScreenButtons.Keys);
         }
 
         [Fact]

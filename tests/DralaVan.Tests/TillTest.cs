@@ -88,7 +88,7 @@ namespace DralaVan.Tests
         public decimal Cost => ResultSum;
         public decimal ResultSum { get; }
         public decimal? TaxPercent { get; set; }
-        public bool Deleted => false;
+        public bool Deleted { get; set; }
         public decimal Amount { get; }
         public List<IOrderModifierItem> Modifiers { get; } = new List<IOrderModifierItem>();
         IEnumerable<IOrderModifierItem> IOrderCompoundItemComponent.Modifiers => Modifiers;
