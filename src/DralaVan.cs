@@ -12,6 +12,7 @@ using Resto.Front.Api.DralaVan.PaymentProcessors;
 using Resto.Front.Api.DralaVan.Helpers;
 using Resto.Front.Api.DralaVan.Listeners;
 using Resto.Front.Api.DralaVan.Screens;
+using Resto.Front.Api.DralaVan.Constants;
 
 namespace Resto.Front.Api.DralaVan
 {
@@ -61,7 +62,7 @@ namespace Resto.Front.Api.DralaVan
                     // (GetPaymentSystemName, ...)
                 }
             }
-            PluginContext.Log.InfoFormat("{0} stopped", "DralaVan Plugin");
+            PluginContext.Log.InfoFormat("{0} stopped", CommonConstants.pluginName);
         }
 
 

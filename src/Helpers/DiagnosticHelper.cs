@@ -1,4 +1,5 @@
 using System;
+using Resto.Front.Api.DralaVan.Constants;
 using Resto.Front.Api.DralaVan.PaymentProcessors;
 
 namespace Resto.Front.Api.DralaVan.Helpers {
@@ -8,12 +9,12 @@ namespace Resto.Front.Api.DralaVan.Helpers {
             var evdarenDiscount = EvdarenDiscountPaymentProcessor.PaymentType;
             if (evdarenPay == null) {
                 var message = string.Format("Payment type [{0}] not found", EvdarenPayPaymentProcessor.name);
-                PluginContext.Operations.AddWarningMessage(message, "DralaVan Plugin", TimeSpan.FromSeconds(5));
+                PluginContext.Operations.AddWarningMessage(message, CommonConstants.pluginName, TimeSpan.FromSeconds(5));
             } 
 
             if (evdarenDiscount == null) {
                 var message = string.Format("Payment type [{0}] not found", EvdarenDiscountPaymentProcessor.name);
-                PluginContext.Operations.AddWarningMessage(message, "DralaVan Plugin", TimeSpan.FromSeconds(5));
+                PluginContext.Operations.AddWarningMessage(message, CommonConstants.pluginName, TimeSpan.FromSeconds(5));
             } 
         }
     }

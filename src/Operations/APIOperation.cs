@@ -375,7 +375,7 @@ namespace Resto.Front.Api.DralaVan.Operations
                 if (response == null)
                 {
                     PluginContext.Operations.AddWarningMessage("Couldn't connect to the server, check your connection and try again...",
-                        "DralaVan Plugin", TimeSpan.FromSeconds(5));
+                        CommonConstants.pluginName, TimeSpan.FromSeconds(5));
                     return ("No connect", false);
                 }
 

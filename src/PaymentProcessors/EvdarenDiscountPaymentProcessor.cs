@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.DralaVan.Constants;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.Organization;
@@ -17,7 +18,7 @@ namespace Resto.Front.Api.DralaVan.PaymentProcessors
         // Используется в свойстве PaymentSystemKey интерфейса IExternalPaymentProcessor.
         static string key = "evdarenDiscount";
 
-        public static string name = "Evdaren Discount";
+        public static string name = CommonConstants.evdarenDiscount;
 
         public const string NullableRegisterBasket = "EVDAREN_NEED_TO_REGISTER";
         public const string BasketId = "EVDAREN_BASKET_ID";

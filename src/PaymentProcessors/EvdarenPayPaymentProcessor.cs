@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 
+using Resto.Front.Api.DralaVan.Constants;
 using Resto.Front.Api.DralaVan.Helpers;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
@@ -17,7 +18,7 @@ namespace Resto.Front.Api.DralaVan.PaymentProcessors
         // Уникальный идентификатор типа оплаты.
         // Используется в свойстве PaymentSystemKey интерфейса IExternalPaymentProcessor.
         static string key = "evdarenPay";
-        public static string name = "Evdaren Pay";
+        public static string name = CommonConstants.evdarenPay;
 
         public EvdarenPayPaymentProcessor()
         {
