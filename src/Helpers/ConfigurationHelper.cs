@@ -80,7 +80,7 @@ namespace Resto.Front.Api.DralaVan.Helpers
         {
             var pingBarcodePayload = new XElement("service", new[]
             {
-                new XElement("action", "payment_authorisation"),
+                new XElement("action", ActionTypes.PaymentAuthorization),
                 new XElement("apiKey", getAppSetting("apiKey")),
                 new XElement("clientId", getAppSetting("clientId")),
                 new XElement("detail", new XElement("barcode", "ping"))

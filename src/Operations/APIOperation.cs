@@ -54,7 +54,7 @@ namespace Resto.Front.Api.DralaVan.Operations
             CleanOrderExternalData(additionalData, order);
 
             viewManager.ChangeProgressBarMessage("Connecting to server...");
-            string response = postXMLData(RequestBuilder.buildRequest("payment_authorisation", barcode, order, null));
+            string response = postXMLData(RequestBuilder.buildRequest(ActionTypes.PaymentAuthorization, barcode, order, null));
 
             if (response == null)
             {
@@ -125,8 +125,8 @@ namespace Resto.Front.Api.DralaVan.Operations
                 
                 // Any pending registration flag from an earlier loyalty-only scan is cleared
                 // first. It is set again below only if this scan also authorises nothing.
-                session.DeleteOrderExternalData("EVDAREN_NEED_TO_REGISTER", order);
-                session.DeleteOrderExternalData("EVDAREN_BASKET_ID", order);
+                session.DeleteOrderExternalData(EvdarenDiscountPaymentProcessor.NullableRegisterBasket, order);
+                session.DeleteOrderExternalData(EvdarenDiscountPaymentProcessor.BasketId, order);
                 
                 if (amountAuthorised > Decimal.Zero)
                 {
@@ -150,8 +150,8 @@ namespace Resto.Front.Api.DralaVan.Operations
                     PluginContext.Operations.AddNotificationMessage($"Применен код лояльности: {barcode}",
                         yPaymentType.Name, TimeSpan.FromSeconds(5));
 
-                    session.AddOrderExternalData("EVDAREN_BASKET_ID", basketId, order);
-                    session.AddOrderExternalData("EVDAREN_NEED_TO_REGISTER", "true", order);
+                    session.AddOrderExternalData(EvdarenDiscountPaymentProcessor.BasketId, basketId, order);
+                    session.AddOrderExternalData(EvdarenDiscountPaymentProcessor.NullableRegisterBasket, "true", order);
                 }
 
                 //Очищаем оплату, если она уже не нужна
@@ -224,7 +224,7 @@ namespace Resto.Front.Api.DralaVan.Operations
             }
 
             viewManager.ChangeProgressBarMessage("Connecting to server...");
-            string response = postXMLData(RequestBuilder.buildRequest("reversal_authorisation", barcode, order, paymentItemDetail));
+            string response = postXMLData(RequestBuilder.buildRequest(ActionTypes.ReversalAuthorization, barcode, order, paymentItemDetail));
             if (response == null)
             {
                 viewManager.ShowOkPopup("Connection error", "Couldn't connect to Evdaren servers. Please try again...");
