@@ -166,7 +166,7 @@ namespace Resto.Front.Api.DralaVan.Helpers
                 return buildOrderItemInfo(null, null, null, compoundItem.PrimaryComponent, Decimal.Round(compoundItem.Amount, 2))
                     .Concat(buildOrderItemInfo(null, null, null, compoundItem.SecondaryComponent, Decimal.Round(compoundItem.Amount, 2)))
                     .Concat(aggregateNestedOrderItemInfo(compoundItem.CommonModifiers.Where(i => !i.Deleted)
-                    .Select(modifierXItem => buildOrderItemInfo(null, modifierXItem, null, null, 0.0m))));
+                    .Select(commonModifierItem => buildOrderItemInfo(null, commonModifierItem, null, null, 0.0m))));
             }
 
             if (compoundItemComponent != null)

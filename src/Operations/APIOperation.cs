@@ -29,10 +29,10 @@ namespace Resto.Front.Api.DralaVan.Operations
             // The "N" format gives the Guid without hyphens.
             var externalDataKey = $"OCD_{order.Id:N}";
 
-            IPaymentType yPaymentType = EvdarenDiscountPaymentProcessor.PaymentType;
-            IPaymentType ypPaymentType = EvdarenPayPaymentProcessor.PaymentType;
-            IPaymentItem yPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order, yPaymentType);
-            IPaymentItem ypPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order, ypPaymentType);
+            IPaymentType discountPaymentType = EvdarenDiscountPaymentProcessor.PaymentType;
+            IPaymentType payPaymentType = EvdarenPayPaymentProcessor.PaymentType;
+            IPaymentItem discountPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order, discountPaymentType);
+            IPaymentItem payPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order, payPaymentType);
 
             String externalData = operationService.TryGetOrderExternalDataByKey(order.Id, externalDataKey);
             PaymentItemData additionalData;
@@ -133,13 +133,13 @@ namespace Resto.Front.Api.DralaVan.Operations
                     // The payment sum comes from all stored details, not from this response alone,
                     // because RegisterPaymentSystem replaces the existing payment item instead of
                     // adding to it.
-                    RegisterPaymentSystem(session, ypPaymentItem, ypPaymentType, order, additionalData,
+                    RegisterPaymentSystem(session, payPaymentItem, payPaymentType, order, additionalData,
                         additionalData.getPaymentSum());
                 }
 
                 if (discountAuthorised > Decimal.Zero)
                 {
-                    RegisterPaymentSystem(session, yPaymentItem, yPaymentType, order, additionalData,
+                    RegisterPaymentSystem(session, discountPaymentItem, discountPaymentType, order, additionalData,
                         additionalData.getDiscountSum());
                 }
 
@@ -148,7 +148,7 @@ namespace Resto.Front.Api.DralaVan.Operations
                 if (amountAuthorised == Decimal.Zero && discountAuthorised == Decimal.Zero)
                 {
                     PluginContext.Operations.AddNotificationMessage($"Применен код лояльности: {barcode}",
-                        yPaymentType.Name, TimeSpan.FromSeconds(5));
+                        discountPaymentType.Name, TimeSpan.FromSeconds(5));
 
                     session.AddOrderExternalData(EvdarenDiscountPaymentProcessor.BasketId, basketId, order);
                     session.AddOrderExternalData(EvdarenDiscountPaymentProcessor.NullableRegisterBasket, "true", order);
@@ -156,7 +156,7 @@ namespace Resto.Front.Api.DralaVan.Operations
 
                 //Очищаем оплату, если она уже не нужна
                 foreach (var paymentItem in order.Payments.Where(x =>
-                    x.Sum == Decimal.Zero && x.Type.Id != yPaymentType.Id))
+                    x.Sum == Decimal.Zero && x.Type.Id != discountPaymentType.Id))
                 {
                     if (paymentItem.IsExternal)
                     {
@@ -182,13 +182,13 @@ namespace Resto.Front.Api.DralaVan.Operations
 
         private static void CleanOrderExternalData(PaymentItemData additionalData, IOrder order)
         {
-            IPaymentType yPaymentType = EvdarenDiscountPaymentProcessor.PaymentType;
-            IPaymentType ypPaymentType = EvdarenPayPaymentProcessor.PaymentType;
+            IPaymentType discountPaymentType = EvdarenDiscountPaymentProcessor.PaymentType;
+            IPaymentType payPaymentType = EvdarenPayPaymentProcessor.PaymentType;
             PluginContext.Log.Info("Очистка данных: " + JsonConvert.SerializeObject(additionalData));
             
             // Each payment type is checked on its own. A detail with both a discount and an amount
             // is dropped if either payment is missing.
-            if (!order.Payments.Where(w => w.Type.Id == yPaymentType.Id).Any())
+            if (!order.Payments.Where(w => w.Type.Id == discountPaymentType.Id).Any())
             {
                 if(additionalData.details.Any(w => w.discount > Decimal.Zero))
                 {
@@ -197,7 +197,7 @@ namespace Resto.Front.Api.DralaVan.Operations
                 }
             }
             
-            if (!order.Payments.Where(w => w.Type.Id == ypPaymentType.Id).Any())
+            if (!order.Payments.Where(w => w.Type.Id == payPaymentType.Id).Any())
             {
                 if(additionalData.details.Any(w => w.amount > Decimal.Zero))
                 {
@@ -276,16 +276,16 @@ namespace Resto.Front.Api.DralaVan.Operations
 
                 var session = operationService.CreateEditSession();
 
-                IPaymentItem ypPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order,
+                IPaymentItem payPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order,
                     EvdarenPayPaymentProcessor.PaymentType);
-                PaymentItemData ypPaymentItemData =
-                    PaymentItemDataSerializer.getPaymentItemData(ypPaymentItem);
+                PaymentItemData payPaymentItemData =
+                    PaymentItemDataSerializer.getPaymentItemData(payPaymentItem);
 
                 // The cancellation is attached to the detail with the same barcode as the detail
                 // being reversed. The payment sum is then recomputed from the details, so the
                 // result depends on getPaymentSum honouring cancelDetails.
                 PaymentItemDetail paymentDetail =
-                    ypPaymentItemData.details.FirstOrDefault(d => d.barcode == paymentItemDetail.barcode);
+                    payPaymentItemData.details.FirstOrDefault(d => d.barcode == paymentItemDetail.barcode);
                 if (paymentDetail != null)
                 {
                     paymentDetail.cancelDetails = new PaymentItemCancelDetail()
@@ -302,21 +302,21 @@ namespace Resto.Front.Api.DralaVan.Operations
                         }
                     };
 
-                    session.ChangePaymentItemSum(ypPaymentItemData.getPaymentSum(), null, null, ypPaymentItem,
+                    session.ChangePaymentItemSum(payPaymentItemData.getPaymentSum(), null, null, payPaymentItem,
                         order);
-                    session.ChangeExternalPaymentItemCustomData(PaymentItemDataSerializer.preparePaymentItemData(ypPaymentItemData),ypPaymentItem, order);
+                    session.ChangeExternalPaymentItemCustomData(PaymentItemDataSerializer.preparePaymentItemData(payPaymentItemData),payPaymentItem, order);
                 }
 
-                IPaymentItem yPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order,
+                IPaymentItem discountPaymentItem = PaymentItemHelper.getPaymentItemFromOrder(order,
                     EvdarenDiscountPaymentProcessor.PaymentType);
-                PaymentItemData yPaymentItemData =
-                    PaymentItemDataSerializer.getPaymentItemData(yPaymentItem);
+                PaymentItemData discountPaymentItemData =
+                    PaymentItemDataSerializer.getPaymentItemData(discountPaymentItem);
 
-                PaymentItemDetail dPaymentDetail =
-                    yPaymentItemData.details.FirstOrDefault(d => d.barcode == paymentItemDetail.barcode);
-                if (dPaymentDetail != null)
+                PaymentItemDetail discountPaymentDetail =
+                    discountPaymentItemData.details.FirstOrDefault(d => d.barcode == paymentItemDetail.barcode);
+                if (discountPaymentDetail != null)
                 {
-                    dPaymentDetail.cancelDetails = new PaymentItemCancelDetail()
+                    discountPaymentDetail.cancelDetails = new PaymentItemCancelDetail()
                     {
                         barcode = barcode,
                         amount = amountAuthorised,
@@ -330,9 +330,9 @@ namespace Resto.Front.Api.DralaVan.Operations
                         }
                     };
 
-                    session.ChangePaymentItemSum(yPaymentItemData.getDiscountSum(), null, null, yPaymentItem,
+                    session.ChangePaymentItemSum(discountPaymentItemData.getDiscountSum(), null, null, discountPaymentItem,
                         order);
-                    session.ChangeExternalPaymentItemCustomData(PaymentItemDataSerializer.preparePaymentItemData(yPaymentItemData),yPaymentItem, order);
+                    session.ChangeExternalPaymentItemCustomData(PaymentItemDataSerializer.preparePaymentItemData(discountPaymentItemData),discountPaymentItem, order);
                 }
 
 
