@@ -5,7 +5,6 @@ using System.Runtime.Remoting;
 
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Payments;
 
 using Resto.Front.Api.DralaVan.PaymentProcessors;
@@ -92,8 +91,7 @@ namespace Resto.Front.Api.DralaVan
                 return;
             chequePrintingSubscribed = true;
 
-            Func<Guid, CashCheque> OnCashChequePrinting = ChequeListener.OnCashChequePrinting;
-            subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(OnCashChequePrinting));
+            subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(ChequeListener.OnCashChequePrinting));
         }
     }
 }

@@ -89,14 +89,12 @@ namespace Resto.Front.Api.DralaVan.Constants
             // a KeyNotFoundException, so callers can always show something.
             if (responseDictionary == null || !responseDictionary.ContainsKey(messageId))
             {
-                ResponseMessageDescription responseMessage = new ResponseMessageDescription() { message = "Something went wrong", description = "" };
-               
-                return responseMessage;
+                return new ResponseMessageDescription() { message = "Something went wrong", description = "" };
             }
 
             // Returns the shared instance from the static table, so a caller that edits its fields
             // changes the text for every later lookup.
-            return responseDictionary[messageId]; ;
+            return responseDictionary[messageId];
         }
     }
     /// <summary>

@@ -69,7 +69,7 @@ namespace Resto.Front.Api.DralaVan.Helpers {
                 foreach (var kv in PaymentItemData.getItemsPrice(paymentItemData, paymentItemDetailException)) {
                     var totalSum = kv.Value.amount + kv.Value.discount + kv.Value.prepayment;
                     if (backetItemsDiscount.ContainsKey(kv.Key)) {
-                        backetItemsDiscount[kv.Key] += kv.Value.amount + kv.Value.discount + kv.Value.prepayment;
+                        backetItemsDiscount[kv.Key] += totalSum;
                     } else {
                         backetItemsDiscount.Add(kv.Key, totalSum);
                     }
@@ -96,11 +96,11 @@ namespace Resto.Front.Api.DralaVan.Helpers {
                     break;
                 }
 
-                var discount = discounts.ContainsKey(item.Id.ToString()) ? discounts[item.Id.ToString()] : 0m;
+                var discount = discounts.ContainsKey(item.Id) ? discounts[item.Id] : 0m;
                 var sum = item.ResultSum - discount;
                 var amountUsedFromPayment = sum >= totalForPayments ? totalForPayments : sum;
                 totalForPayments -= amountUsedFromPayment;
-                basketItemsPayments.Add(item.Id.ToString(), amountUsedFromPayment);
+                basketItemsPayments.Add(item.Id, amountUsedFromPayment);
             }
 
             return basketItemsPayments;

@@ -17,12 +17,10 @@ namespace Resto.Front.Api.DralaVan.Screens
 {
     sealed class OrderBillScreen : IDisposable
     {
-        private readonly CompositeDisposable subscriptions;
+        private readonly CompositeDisposable subscriptions = new CompositeDisposable();
 
         public OrderBillScreen()
         {
-            var subscriptions = new CompositeDisposable();
-
             // Button the navigate to extender keyboard
             subscriptions.Add(PluginContext.Operations.AddButtonToPaymentScreen("Scan QR", (orderBillScreenContext) => {
 
@@ -96,8 +94,6 @@ namespace Resto.Front.Api.DralaVan.Screens
 
 
             }));
-
-            this.subscriptions = subscriptions;
         }
 
 
