@@ -500,41 +500,20 @@ namespace Resto.Front.Api.DralaVan.Operations
             // SelectNodes does not return null for a missing path in practice. An empty basket
             // gives an empty list rather than taking this branch.
             if (xmlBasketItems is null) throw new ArgumentException("basket/item is null");
-            var detailProductsServer = xmlBasketItems.Cast<XmlNode>()
-                .Select(item => new
+            var detailProductsServer = (from item in xmlBasketItems.Cast<XmlNode>()
+                let productItem = OrderHelper.getProductItem(int.Parse(item.SelectSingleNode("lineNo")?.InnerText ?? "0"), order)
+                let quantity = Convert.ToInt32(item.SelectSingleNode("quantity")?.InnerText)
+                let amount = Convert.ToDecimal(item.SelectSingleNode("amountAuthorised")?.InnerText, culture)
+                let discount = Convert.ToDecimal(item.SelectSingleNode("discountAuthorised")?.InnerText, culture)
+                let prepayment = Convert.ToDecimal(item.SelectSingleNode("prepaymentAuthorised")?.InnerText, culture)
+                select new PaymentItemDetailProduct()
                 {
-                    item = item,
-                    productItem = OrderHelper.getProductItem(int.Parse(item.SelectSingleNode("lineNo")?.InnerText ?? "0"), order)
-                })
-                .Select(d => new
-                {
-                    d,
-                    quantity = Convert.ToInt32(d.item.SelectSingleNode("quantity")?.InnerText)
-                })
-                .Select(d => new
-                {
-                    d,
-                    amount = Convert.ToDecimal(d.d.item.SelectSingleNode("amountAuthorised")?.InnerText, culture)
-                })
-                .Select(d => new
-                {
-                    d,
-                    discount = Convert.ToDecimal(d.d.d.item.SelectSingleNode("discountAuthorised")?.InnerText, culture)
-                })
-                .Select(d => new
-                {
-                    d,
-                    prepayment =
-                        Convert.ToDecimal(d.d.d.d.item.SelectSingleNode("prepaymentAuthorised")?.InnerText, culture)
-                })
-                .Select(d => new PaymentItemDetailProduct()
-                {
-                    amount = d.d.d.amount,
-                    discount = d.d.discount,
-                    prepayment = d.prepayment,
-                    applyDiscountCount = d.d.discount > Decimal.Zero ? 1 : 0,
-                    itemId = d.d.d.d.d.productItem.Id,
-                    quantity = d.d.d.d.quantity
+                    amount = amount,
+                    discount = discount,
+                    prepayment = prepayment,
+                    applyDiscountCount = discount > Decimal.Zero ? 1 : 0,
+                    itemId = productItem.Id,
+                    quantity = quantity
                 }).ToList();
 
             //Старые скидки и оплаты
