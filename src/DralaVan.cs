@@ -31,8 +31,8 @@ namespace Resto.Front.Api.DralaVan
 
         public DralaVan()
         {
-            var evdarenPay = new Resto.Front.Api.DralaVan.PaymentProcessors.EvdarenPayPaymentProcessor();
-            var evdarenDiscount = new Resto.Front.Api.DralaVan.PaymentProcessors.EvdarenDiscountPaymentProcessor();
+            var evdarenPay = new EvdarenPayPaymentProcessor();
+            var evdarenDiscount = new EvdarenDiscountPaymentProcessor();
 
             RegisterPaymentSystem(evdarenPay);
             RegisterPaymentSystem(evdarenDiscount);
